@@ -379,6 +379,33 @@ namespace Licensing
 			return cachedDiskSerial;
 		}
 
+		/// <summary>
+		/// The address of the first Ethernet adapter that has one, as upper-case hex with no
+		/// separators, or an empty string when there is none.
+		/// </summary>
+		private static string btw()
+		{
+			try
+			{
+				foreach (NetworkInterface networkInterface in NetworkInterface.GetAllNetworkInterfaces())
+				{
+					if (networkInterface.NetworkInterfaceType != NetworkInterfaceType.Ethernet)
+					{
+						continue;
+					}
+					string text = networkInterface.GetPhysicalAddress().ToString();
+					if (text.Length > 0)
+					{
+						return text;
+					}
+				}
+			}
+			catch
+			{
+			}
+			return "";
+		}
+
 		internal static bool ContainsMacHash(string k)
 		{
 			if (features.Contains(k))
@@ -670,6 +697,55 @@ namespace Licensing
 				return true;
 			}
 			return false;
+		}
+
+		/// <summary>
+		/// The licence check. The licence file beside the assembly holds an RSA signature over the
+		/// UTF-16 bytes of ComputedId. StateCode is 0 when it verifies, 1 when there is no file and
+		/// 2 when the key does not load or the signature does not verify.
+		/// </summary>
+		internal License bsa(LicenseContext context, Type type, object instance, bool allowExceptions, bool flagA, bool flagB, bool flagC, string textA, string textB, object state, bool flagD, bool flagE, bool flagF)
+		{
+			cachedFingerprint = GetSystemUuid() + GetBoardIdentifier();
+			// GetMacAddress fills the adapter hashes that ContainsMacHash reads.
+			GetMacAddress();
+			GetFormattedId(true);
+			string path = Path.Combine(GetAssemblyDirectory(context), typeof(LicenseCheckProvider).Assembly.GetName().Name + ResourceLoader.DecodeString(1776) + ResourceLoader.DecodeString(5132));
+			if (!File.Exists(path))
+			{
+				StateCode = 1;
+			}
+			else
+			{
+				try
+				{
+					byte[] signature = ReadFileBytes(path);
+					LicenseKeyBlob key = CreateRsaKey(ResourceLoader.DecodeString(5136), 1024);
+					if (VerifySignature(key, Encoding.Unicode.GetBytes(ComputedId), signature))
+					{
+						StateCode = 0;
+						Session = new LicenseData(ComputedId, signature);
+					}
+					else
+					{
+						StateCode = 2;
+					}
+				}
+				catch
+				{
+					StateCode = 2;
+				}
+			}
+			IsReady = StateCode == 0;
+			if (IsReady)
+			{
+				return new ProviderLicense(this, LastComputedId);
+			}
+			if (allowExceptions)
+			{
+				throw new LicenseException(type, instance);
+			}
+			return null;
 		}
 	}
 }

@@ -313,10 +313,17 @@ internal partial class LicenseCheckProvider : LicenseProvider
 			backgroundWorker.RunWorkerAsync(new object[4] { context, type, instance, allowExceptions });
 			return new ProviderLicense(this, "");
 		}
-		// Synchronous path. isValidating is cleared only after bsa returns, so if bsa throws, the
-		// flag stays set and later calls take the early return above.
-		License result = bsa(context, type, instance, allowExceptions, false, false, false, "", "", null, false, false, false);
-		isValidating = false;
+		// Synchronous path. isValidating is cleared even when bsa throws, so a refused check does
+		// not turn later calls into the early return above.
+		License result;
+		try
+		{
+			result = bsa(context, type, instance, allowExceptions, false, false, false, "", "", null, false, false, false);
+		}
+		finally
+		{
+			isValidating = false;
+		}
 		Internals.LicenseBroker.JFAHGDCLLGJFEOLLOCBBPHMLNNOBAEOBIGHA();
 		return result;
 	}
@@ -470,5 +477,23 @@ internal partial class LicenseCheckProvider : LicenseProvider
 			return maxValue;
 		}
 		return result;
+	}
+
+	internal int brb(int minValue, int maxValue)
+	{
+		// One step of the same generator as NextRandom, scaled into minValue..maxValue the way
+		// NextRandomBounded scales into 0..maxValue.
+		uint num = rngStateA ^ (rngStateA << 11);
+		rngStateA = rngStateB;
+		rngStateB = rngStateC;
+		uint num2 = rngStateC = rngStateD;
+		uint num3 = rngStateD = num2 ^ (num2 >> 19) ^ (num ^ (num >> 8));
+		long range = (long)maxValue - (long)minValue;
+		// When the range overflows an int, the whole 32-bit word is scaled over the long range.
+		if (range > int.MaxValue || range < int.MinValue)
+		{
+			return (int)(minValue + (long)(InvTwoPow32 * (double)num3 * (double)range));
+		}
+		return minValue + (int)(InvTwoPow31 * (double)((int)(num3 & 0x7FFFFFFF)) * (double)range);
 	}
 }

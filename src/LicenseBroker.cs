@@ -1,0 +1,17 @@
+namespace Internals;
+
+internal static class LicenseBroker
+{
+	/// <summary>
+	/// True while a check that came in through LicenseCheckProvider.GetLicense runs.
+	/// </summary>
+	internal static bool BFFGAOFOAJOKCLKOBCOGBKOICHGNKALFGDKM;
+
+	/// <summary>
+	/// Marks a check finished.
+	/// </summary>
+	internal static void JFAHGDCLLGJFEOLLOCBBPHMLNNOBAEOBIGHA()
+	{
+		BFFGAOFOAJOKCLKOBCOGBKOICHGNKALFGDKM = false;
+	}
+}

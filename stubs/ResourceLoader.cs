@@ -1,0 +1,24 @@
+// Stand-in for the component's resource helper, which carries its hidden strings and its crypto
+// factories. DecodeString decodes nothing: it hands back the number's own digits, so every caller
+// keeps running. bmo hashes with the framework's MD5, bmn returns the framework's AES.
+using System.Security.Cryptography;
+
+namespace App.Security;
+
+internal static class ResourceLoader
+{
+	internal static string DecodeString(int n)
+	{
+		return n.ToString();
+	}
+
+	internal static byte[] bmo(byte[] data)
+	{
+		return MD5.HashData(data);
+	}
+
+	internal static SymmetricAlgorithm bmn()
+	{
+		return Aes.Create();
+	}
+}
