@@ -5,13 +5,13 @@ internal static class LicenseBroker
 	/// <summary>
 	/// True while a check that came in through LicenseCheckProvider.GetLicense runs.
 	/// </summary>
-	internal static bool BFFGAOFOAJOKCLKOBCOGBKOICHGNKALFGDKM;
+	internal static bool IsChecking;
 
 	/// <summary>
 	/// Marks a check finished.
 	/// </summary>
-	internal static void JFAHGDCLLGJFEOLLOCBBPHMLNNOBAEOBIGHA()
+	internal static void CheckFinished()
 	{
-		BFFGAOFOAJOKCLKOBCOGBKOICHGNKALFGDKM = false;
+		IsChecking = false;
 	}
 }

@@ -24,7 +24,7 @@ namespace Licensing
 		{
 			byte[] key = new byte[32];
 			byte[] iv = new byte[16];
-			SymmetricAlgorithm algorithm = ResourceLoader.bmn();
+			SymmetricAlgorithm algorithm = ResourceLoader.CreateCipher();
 			algorithm.Mode = CipherMode.CBC;
 			ICryptoTransform transform = algorithm.CreateEncryptor(key, iv);
 			MemoryStream memoryStream = new MemoryStream();
@@ -187,7 +187,7 @@ namespace Licensing
 
 		internal static bool VerifySignature(LicenseKeyBlob d, byte[] data, byte[] signature)
 		{
-			return d.CCDJBDCONJNPDBLHLJEDMOHBAIOBEBNONNCN(data, signature);
+			return d.VerifyData(data, signature);
 		}
 
 		/// <summary>
@@ -337,8 +337,8 @@ namespace Licensing
 			{
 				try
 				{
-					// The WMI scan runs only when btw() returns an empty string.
-					string text = btw();
+					// The WMI scan runs only when GetEthernetAddress() returns an empty string.
+					string text = GetEthernetAddress();
 					if (text.Length == 0)
 					{
 						text = string.Empty;
@@ -383,7 +383,7 @@ namespace Licensing
 		/// The address of the first Ethernet adapter that has one, as upper-case hex with no
 		/// separators, or an empty string when there is none.
 		/// </summary>
-		private static string btw()
+		private static string GetEthernetAddress()
 		{
 			try
 			{
@@ -467,7 +467,7 @@ namespace Licensing
 											}
 											text2 += text3.Substring(i * 2, 2);
 										}
-										byte[] arr = ResourceLoader.bmo(Encoding.Unicode.GetBytes(text2));
+										byte[] arr = ResourceLoader.HashBytes(Encoding.Unicode.GetBytes(text2));
 										string text4 = arr[3].ToString(ResourceLoader.DecodeString(1980));
 										text4 += arr[11].ToString(ResourceLoader.DecodeString(1980));
 										// Bytes 3 and 11 of the hash become the key. Adapters that
@@ -704,7 +704,7 @@ namespace Licensing
 		/// UTF-16 bytes of ComputedId. StateCode is 0 when it verifies, 1 when there is no file and
 		/// 2 when the key does not load or the signature does not verify.
 		/// </summary>
-		internal License bsa(LicenseContext context, Type type, object instance, bool allowExceptions, bool flagA, bool flagB, bool flagC, string textA, string textB, object state, bool flagD, bool flagE, bool flagF)
+		internal License CheckLicense(LicenseContext context, Type type, object instance, bool allowExceptions, bool flagA, bool flagB, bool flagC, string textA, string textB, object state, bool flagD, bool flagE, bool flagF)
 		{
 			cachedFingerprint = GetSystemUuid() + GetBoardIdentifier();
 			// GetMacAddress fills the adapter hashes that ContainsMacHash reads.

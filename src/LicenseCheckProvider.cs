@@ -260,7 +260,7 @@ internal partial class LicenseCheckProvider : LicenseProvider
 			// Holds SyncRoot so a background check never overlaps InitializeLicense or the
 			// completion handler.
 			Monitor.Enter(SyncRoot, ref lockTaken);
-			args.Result = bsa(licenseContext, type, instance, allowExceptions, false, false, false, "", "", null, false, false, false);
+			args.Result = CheckLicense(licenseContext, type, instance, allowExceptions, false, false, false, "", "", null, false, false, false);
 		}
 		finally
 		{
@@ -277,7 +277,7 @@ internal partial class LicenseCheckProvider : LicenseProvider
 		try
 		{
 			Monitor.Enter(SyncRoot, ref lockTaken);
-			Internals.LicenseBroker.JFAHGDCLLGJFEOLLOCBBPHMLNNOBAEOBIGHA();
+			Internals.LicenseBroker.CheckFinished();
 		}
 		finally
 		{
@@ -290,7 +290,7 @@ internal partial class LicenseCheckProvider : LicenseProvider
 
 	public override License GetLicense(LicenseContext context, Type type, object instance, bool allowExceptions)
 	{
-		Internals.LicenseBroker.BFFGAOFOAJOKCLKOBCOGBKOICHGNKALFGDKM = true;
+		Internals.LicenseBroker.IsChecking = true;
 		// Re-entry guard. A nested request during a check gets an empty-key license at once
 		// instead of starting a second check.
 		if (isValidating)
@@ -313,24 +313,24 @@ internal partial class LicenseCheckProvider : LicenseProvider
 			backgroundWorker.RunWorkerAsync(new object[4] { context, type, instance, allowExceptions });
 			return new ProviderLicense(this, "");
 		}
-		// Synchronous path. isValidating is cleared even when bsa throws, so a refused check does
+		// Synchronous path. isValidating is cleared even when CheckLicense throws, so a refused check does
 		// not turn later calls into the early return above.
 		License result;
 		try
 		{
-			result = bsa(context, type, instance, allowExceptions, false, false, false, "", "", null, false, false, false);
+			result = CheckLicense(context, type, instance, allowExceptions, false, false, false, "", "", null, false, false, false);
 		}
 		finally
 		{
 			isValidating = false;
 		}
-		Internals.LicenseBroker.JFAHGDCLLGJFEOLLOCBBPHMLNNOBAEOBIGHA();
+		Internals.LicenseBroker.CheckFinished();
 		return result;
 	}
 
 	internal static void InitializeLicense()
 	{
-		// The flag is set before the lock is taken and before bsa runs. Any later call returns
+		// The flag is set before the lock is taken and before CheckLicense runs. Any later call returns
 		// here, even if the first check threw.
 		if (isInitialized)
 		{
@@ -343,8 +343,8 @@ internal partial class LicenseCheckProvider : LicenseProvider
 			Monitor.Enter(SyncRoot, ref lockTaken);
 			// Runs the check on a fresh provider instance with no license context, so
 			// GetAssemblyDirectory uses its fallback path.
-			new LicenseCheckProvider().bsa(null, typeof(cBCFxCDFB884E3C949D29F2902FEBAEAC), (object)true, true, false, false, false, "", "", null, false, false, false);
-			Internals.LicenseBroker.JFAHGDCLLGJFEOLLOCBBPHMLNNOBAEOBIGHA();
+			new LicenseCheckProvider().CheckLicense(null, typeof(cBCFxCDFB884E3C949D29F2902FEBAEAC), (object)true, true, false, false, false, "", "", null, false, false, false);
+			Internals.LicenseBroker.CheckFinished();
 		}
 		finally
 		{
@@ -386,7 +386,7 @@ internal partial class LicenseCheckProvider : LicenseProvider
 		// Encoding.Default is the machine's ANSI code page. Text with non-ASCII characters can
 		// therefore hash differently on machines with different system locales.
 		byte[] bytes = Encoding.Default.GetBytes(input);
-		byte[] value = ResourceLoader.bmo(bytes);
+		byte[] value = ResourceLoader.HashBytes(bytes);
 		return BitConverter.ToString(value).Replace(ResourceLoader.DecodeString(492), "");
 	}
 
@@ -469,8 +469,8 @@ internal partial class LicenseCheckProvider : LicenseProvider
 
 	internal int ClampRandom(int minValue, int maxValue)
 	{
-		int result = brb(minValue, maxValue);
-		// Any result from brb outside [minValue, maxValue] is replaced by maxValue, so callers
+		int result = NextRandomInRange(minValue, maxValue);
+		// Any result from NextRandomInRange outside [minValue, maxValue] is replaced by maxValue, so callers
 		// always get a value inside the inclusive range.
 		if (result < minValue || result > maxValue)
 		{
@@ -479,7 +479,7 @@ internal partial class LicenseCheckProvider : LicenseProvider
 		return result;
 	}
 
-	internal int brb(int minValue, int maxValue)
+	internal int NextRandomInRange(int minValue, int maxValue)
 	{
 		// One step of the same generator as NextRandom, scaled into minValue..maxValue the way
 		// NextRandomBounded scales into 0..maxValue.

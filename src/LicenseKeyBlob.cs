@@ -22,7 +22,7 @@ internal class LicenseKeyBlob
 	/// <summary>
 	/// Verifies a PKCS#1 signature over data with SHA-1.
 	/// </summary>
-	internal bool CCDJBDCONJNPDBLHLJEDMOHBAIOBEBNONNCN(byte[] data, byte[] signature)
+	internal bool VerifyData(byte[] data, byte[] signature)
 	{
 		return key.VerifyData(data, signature, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
 	}

@@ -1,6 +1,6 @@
 // Stand-in for the component's resource helper, which carries its hidden strings and its crypto
 // factories. DecodeString decodes nothing: it hands back the number's own digits, so every caller
-// keeps running. bmo hashes with the framework's MD5, bmn returns the framework's AES.
+// keeps running. HashBytes hashes with the framework's MD5, CreateCipher returns the framework's AES.
 using System.Security.Cryptography;
 
 namespace App.Security;
@@ -12,12 +12,12 @@ internal static class ResourceLoader
 		return n.ToString();
 	}
 
-	internal static byte[] bmo(byte[] data)
+	internal static byte[] HashBytes(byte[] data)
 	{
 		return MD5.HashData(data);
 	}
 
-	internal static SymmetricAlgorithm bmn()
+	internal static SymmetricAlgorithm CreateCipher()
 	{
 		return Aes.Create();
 	}

@@ -96,7 +96,7 @@ public class LicenseCheckProviderTests
 		foreach (string address in EthernetAddresses(true))
 		{
 			string joined = string.Join(ResourceLoader.DecodeString(492), Enumerable.Range(0, address.Length / 2).Select(i => address.Substring(i * 2, 2)));
-			byte[] hash = ResourceLoader.bmo(Encoding.Unicode.GetBytes(joined));
+			byte[] hash = ResourceLoader.HashBytes(Encoding.Unicode.GetBytes(joined));
 			Assert.True(LicenseCheckProvider.ContainsMacHash(hash[3].ToString(ResourceLoader.DecodeString(1980)) + hash[11].ToString(ResourceLoader.DecodeString(1980))));
 		}
 		Assert.False(LicenseCheckProvider.ContainsMacHash("made-up"));
