@@ -226,7 +226,7 @@ namespace Licensing
 		{
 			// The arguments are GENERIC_READ, FILE_SHARE_READ and OPEN_EXISTING. The handle comes
 			// back as uint, and uint.MaxValue is INVALID_HANDLE_VALUE.
-			uint num = CreateFile(folder + ResourceLoader.DecodeString(4724) + fileName, 2147483648u, 1u, IntPtr.Zero, 3u, 0u, IntPtr.Zero);
+			uint num = CreateFile(folder + ResourceLoader.DecodeString(4724) + fileName, GenericRead, FileShareRead, IntPtr.Zero, OpenExisting, 0u, IntPtr.Zero);
 			if (num != uint.MaxValue)
 			{
 				uint sz = GetFileSize(num, IntPtr.Zero);
@@ -248,7 +248,7 @@ namespace Licensing
 			byte[] bytes = Encoding.ASCII.GetBytes(content);
 			// The arguments are GENERIC_WRITE, FILE_SHARE_WRITE and CREATE_ALWAYS, so any existing
 			// file is truncated.
-			uint num = CreateFile(folder + ResourceLoader.DecodeString(4724) + fileName, 1073741824u, 2u, IntPtr.Zero, 2u, 0u, IntPtr.Zero);
+			uint num = CreateFile(folder + ResourceLoader.DecodeString(4724) + fileName, GenericWrite, FileShareWrite, IntPtr.Zero, CreateAlways, 0u, IntPtr.Zero);
 			bool flag = WriteFile(num, bytes, (uint)bytes.Length, ref result, IntPtr.Zero);
 			CloseHandle(num);
 			if (!flag)
@@ -292,18 +292,18 @@ namespace Licensing
 							continue;
 						}
 					}
-					cacheFolder = text;
+					cachedBoardSerial = text;
 				}
 				catch
 				{
 				}
 				boardSerialQueried = true;
 			}
-			if (cacheFolder == string.Empty)
+			if (cachedBoardSerial == string.Empty)
 			{
-				cacheFolder = "";
+				cachedBoardSerial = "";
 			}
-			return cacheFolder;
+			return cachedBoardSerial;
 		}
 
 		private static string GetBiosSerial()
@@ -318,22 +318,22 @@ namespace Licensing
 					ManagementObjectCollection managementQuery = QueryWmiInstances(ResourceLoader.DecodeString(5044));
 					// The result is a concatenation of three properties, and any that are missing
 					// add nothing.
-					activationCode = GetFirstPropertyValue(managementQuery, ResourceLoader.DecodeString(5048)) + GetFirstPropertyValue(managementQuery, ResourceLoader.DecodeString(5052)) + GetFirstPropertyValue(managementQuery, ResourceLoader.DecodeString(5056));
+					cachedBiosSerial = GetFirstPropertyValue(managementQuery, ResourceLoader.DecodeString(5048)) + GetFirstPropertyValue(managementQuery, ResourceLoader.DecodeString(5052)) + GetFirstPropertyValue(managementQuery, ResourceLoader.DecodeString(5056));
 				}
 				catch
 				{
 				}
-				if (activationCode == string.Empty)
+				if (cachedBiosSerial == string.Empty)
 				{
-					activationCode = "";
+					cachedBiosSerial = "";
 				}
 			}
-			return activationCode;
+			return cachedBiosSerial;
 		}
 
-		private static string GetDiskSerial()
+		private static string GetAdapterAddress()
 		{
-			if (!diskSerialQueried)
+			if (!adapterAddressQueried)
 			{
 				try
 				{
@@ -355,7 +355,7 @@ namespace Licensing
 								if (item[ResourceLoader.DecodeString(5064)] != null && (bool)item[ResourceLoader.DecodeString(5064)] && item[ResourceLoader.DecodeString(5068)] != null && item[ResourceLoader.DecodeString(5068)].ToString().Length > 0)
 								{
 									text = item[ResourceLoader.DecodeString(5068)].ToString().ToUpper();
-									// The separator is stripped so the serial matches the plain
+									// The separator is stripped so the address matches the plain
 									// hex form used elsewhere.
 									text = text.Replace(ResourceLoader.DecodeString(4724), "");
 								}
@@ -365,18 +365,18 @@ namespace Licensing
 							}
 						}
 					}
-					cachedDiskSerial = text;
+					cachedAdapterAddress = text;
 				}
 				catch
 				{
 				}
-				diskSerialQueried = true;
+				adapterAddressQueried = true;
 			}
-			if (cachedDiskSerial == string.Empty)
+			if (cachedAdapterAddress == string.Empty)
 			{
-				cachedDiskSerial = "";
+				cachedAdapterAddress = "";
 			}
-			return cachedDiskSerial;
+			return cachedAdapterAddress;
 		}
 
 		/// <summary>
@@ -408,7 +408,7 @@ namespace Licensing
 
 		internal static bool ContainsMacHash(string k)
 		{
-			if (features.Contains(k))
+			if (macHashes.Contains(k))
 			{
 				return true;
 			}
@@ -416,12 +416,12 @@ namespace Licensing
 		}
 
 		/// <summary>
-		/// Besides returning one address, this fills features with a 4-hex-digit hash for every
+		/// Besides returning one address, this fills macHashes with a 4-hex-digit hash for every
 		/// Ethernet IPv4 adapter. ContainsMacHash depends on this having run first.
 		/// </summary>
 		private static string GetMacAddress()
 		{
-			if (!isRegistered)
+			if (!macAddressQueried)
 			{
 				try
 				{
@@ -473,7 +473,7 @@ namespace Licensing
 										// Bytes 3 and 11 of the hash become the key. Adapters that
 										// produce the same key can collide, and if Add rejects the
 										// duplicate, the catch swallows it.
-										features.Add(text4, text4);
+										macHashes.Add(text4, text4);
 									}
 								}
 							}
@@ -509,15 +509,15 @@ namespace Licensing
 					}
 					else
 					{
-						// Without a matching adapter, the disk serial stands in for the address.
-						cachedMacAddress = GetDiskSerial();
+						// Without a matching adapter, GetAdapterAddress stands in for the address.
+						cachedMacAddress = GetAdapterAddress();
 					}
 				}
 				catch
 				{
-					cachedMacAddress = GetDiskSerial();
+					cachedMacAddress = GetAdapterAddress();
 				}
-				isRegistered = true;
+				macAddressQueried = true;
 				if (cachedMacAddress == string.Empty)
 				{
 					cachedMacAddress = "";
@@ -595,13 +595,13 @@ namespace Licensing
 
 		private static string GetSystemUuid()
 		{
-			if (!isExpired)
+			if (!systemUuidQueried)
 			{
 				try
 				{
 					// The flag is set before the query, so a failure caches an empty string for
 					// the rest of the process.
-					isExpired = true;
+					systemUuidQueried = true;
 					ManagementObjectCollection managementQuery = QueryWmiInstances(ResourceLoader.DecodeString(5088));
 					cachedSystemUuid = GetFirstPropertyValue(managementQuery, ResourceLoader.DecodeString(5052)) + GetFirstPropertyValue(managementQuery, ResourceLoader.DecodeString(5092)) + GetFirstPropertyValue(managementQuery, ResourceLoader.DecodeString(5096)) + GetFirstPropertyValue(managementQuery, ResourceLoader.DecodeString(596));
 				}

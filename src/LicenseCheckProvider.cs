@@ -27,21 +27,21 @@ internal partial class LicenseCheckProvider : LicenseProvider
 
 	private const uint SeedThree = 273326509u;
 
-	private const uint Bit30 = 1073741824u;
+	private const uint GenericWrite = 1073741824u;
 
-	private const uint SignBit = 2147483648u;
+	private const uint GenericRead = 2147483648u;
 
-	private const uint MaskOne = 1u;
+	private const uint FileShareRead = 1u;
 
-	private const uint MaskTwo = 2u;
+	private const uint FileShareWrite = 2u;
 
-	private const uint ModeOne = 1u;
+	private const uint CreateNew = 1u;
 
-	private const uint ModeTwo = 2u;
+	private const uint CreateAlways = 2u;
 
-	private const uint ModeThree = 3u;
+	private const uint OpenExisting = 3u;
 
-	private const uint ModeFour = 4u;
+	private const uint OpenAlways = 4u;
 
 	internal static object SyncRoot;
 
@@ -111,27 +111,27 @@ internal partial class LicenseCheckProvider : LicenseProvider
 
 	internal static string ComputedId;
 
-	private static string cacheFolder;
+	private static string cachedBoardSerial;
 
 	private static bool boardSerialQueried;
 
-	private static string activationCode;
+	private static string cachedBiosSerial;
 
 	private static bool biosSerialQueried;
 
-	private static string cachedDiskSerial;
+	private static string cachedAdapterAddress;
 
-	private static bool diskSerialQueried;
+	private static bool adapterAddressQueried;
 
 	private static string cachedMacAddress;
 
-	private static bool isRegistered;
+	private static bool macAddressQueried;
 
-	private static Hashtable features;
+	private static Hashtable macHashes;
 
 	private static string cachedSystemUuid;
 
-	private static bool isExpired;
+	private static bool systemUuidQueried;
 
 	private static string cachedBoardIdentifier;
 
@@ -218,17 +218,17 @@ internal partial class LicenseCheckProvider : LicenseProvider
 		sessionToken = null;
 		LastComputedId = "";
 		ComputedId = "";
-		cacheFolder = "";
+		cachedBoardSerial = "";
 		boardSerialQueried = false;
-		activationCode = "";
+		cachedBiosSerial = "";
 		biosSerialQueried = false;
-		cachedDiskSerial = "";
-		diskSerialQueried = false;
+		cachedAdapterAddress = "";
+		adapterAddressQueried = false;
 		cachedMacAddress = "";
-		isRegistered = false;
-		features = new Hashtable();
+		macAddressQueried = false;
+		macHashes = new Hashtable();
 		cachedSystemUuid = "";
-		isExpired = false;
+		systemUuidQueried = false;
 		cachedBoardIdentifier = "";
 		boardIdentifierQueried = false;
 		cachedDriveSerial = "";
