@@ -152,8 +152,7 @@ namespace Licensing
 			uint result;
 			try
 			{
-				uint num = WriteFileText(content, folder, fileName);
-				result = num;
+				result = WriteFileText(content, folder, fileName);
 			}
 			catch
 			{
@@ -200,8 +199,7 @@ namespace Licensing
 			using (FileStream fileStream = new FileStream(entry, FileMode.Open, FileAccess.Read, FileShare.Read))
 			{
 				int num = 0;
-				long length = fileStream.Length;
-				int num2 = (int)length;
+				int num2 = (int)fileStream.Length;
 				array = new byte[num2];
 				int num3;
 				while (num2 > 0)

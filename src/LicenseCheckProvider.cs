@@ -242,7 +242,7 @@ internal partial class LicenseCheckProvider : LicenseProvider
 
 	private static int GetCheckValue()
 	{
-		return 1718264361;
+		return LicenseCheckValue;
 	}
 
 	private void OnDoWork(object sender, DoWorkEventArgs args)
@@ -305,7 +305,7 @@ internal partial class LicenseCheckProvider : LicenseProvider
 		{
 			flag = false;
 		}
-		if (GetCheckValue() != 1718264361 && flag)
+		if (GetCheckValue() != LicenseCheckValue && flag)
 		{
 			BackgroundWorker backgroundWorker = new BackgroundWorker();
 			backgroundWorker.DoWork += OnDoWork;
@@ -343,7 +343,7 @@ internal partial class LicenseCheckProvider : LicenseProvider
 			Monitor.Enter(SyncRoot, ref lockTaken);
 			// Runs the check on a fresh provider instance with no license context, so
 			// GetAssemblyDirectory uses its fallback path.
-			new LicenseCheckProvider().CheckLicense(null, typeof(cBCFxCDFB884E3C949D29F2902FEBAEAC), (object)true, true, false, false, false, "", "", null, false, false, false);
+			new LicenseCheckProvider().CheckLicense(null, typeof(cBCFxCDFB884E3C949D29F2902FEBAEAC), true, true, false, false, false, "", "", null, false, false, false);
 			Internals.LicenseBroker.CheckFinished();
 		}
 		finally
@@ -379,7 +379,7 @@ internal partial class LicenseCheckProvider : LicenseProvider
 	internal static string ComputeHash(string input)
 	{
 		// Null and empty input both give an empty string, not the hash of empty bytes.
-		if ((object)input == null || input.Length == 0)
+		if (input == null || input.Length == 0)
 		{
 			return string.Empty;
 		}
@@ -425,9 +425,9 @@ internal partial class LicenseCheckProvider : LicenseProvider
 		// Only the first state word takes the seed. The other three get fixed values, so equal
 		// seeds always give equal sequences. rngStateE is not touched here.
 		rngStateA = (uint)seed;
-		rngStateB = 842502087u;
-		rngStateC = 3579807591u;
-		rngStateD = 273326509u;
+		rngStateB = SeedOne;
+		rngStateC = SeedTwo;
+		rngStateD = SeedThree;
 	}
 
 	internal int NextRandom()
@@ -464,7 +464,7 @@ internal partial class LicenseCheckProvider : LicenseProvider
 		// 2^31-1, times 1/2^31 is just below 1. With maxValue 10 that gives 9.99..., which
 		// truncates to 9, so the result stays below maxValue. Unlike NextRandom, 2^31-1 is not
 		// rejected here.
-		return (int)(4.656612873077393E-10 * (double)((int)((rngStateD = num2 ^ (num2 >> 19) ^ (num ^ (num >> 8))) & 0x7FFFFFFF)) * (double)maxValue);
+		return (int)(InvTwoPow31 * ((rngStateD = num2 ^ (num2 >> 19) ^ (num ^ (num >> 8))) & 0x7FFFFFFF) * maxValue);
 	}
 
 	internal int ClampRandom(int minValue, int maxValue)
@@ -488,12 +488,12 @@ internal partial class LicenseCheckProvider : LicenseProvider
 		rngStateB = rngStateC;
 		uint num2 = rngStateC = rngStateD;
 		uint num3 = rngStateD = num2 ^ (num2 >> 19) ^ (num ^ (num >> 8));
-		long range = (long)maxValue - (long)minValue;
+		long range = (long)maxValue - minValue;
 		// When the range overflows an int, the whole 32-bit word is scaled over the long range.
 		if (range > int.MaxValue || range < int.MinValue)
 		{
-			return (int)(minValue + (long)(InvTwoPow32 * (double)num3 * (double)range));
+			return (int)(minValue + (long)(InvTwoPow32 * num3 * range));
 		}
-		return minValue + (int)(InvTwoPow31 * (double)((int)(num3 & 0x7FFFFFFF)) * (double)range);
+		return minValue + (int)(InvTwoPow31 * (num3 & 0x7FFFFFFF) * range);
 	}
 }
