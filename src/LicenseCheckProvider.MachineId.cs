@@ -184,9 +184,9 @@ namespace Licensing
 			return key;
 		}
 
-		internal static bool VerifySignature(LicenseKeyBlob d, byte[] data, byte[] signature)
+		internal static bool VerifySignature(LicenseKeyBlob key, byte[] data, byte[] signature)
 		{
-			return d.VerifyData(data, signature);
+			return key.VerifyData(data, signature);
 		}
 
 		/// <summary>
@@ -404,9 +404,9 @@ namespace Licensing
 			return "";
 		}
 
-		internal static bool ContainsMacHash(string k)
+		internal static bool ContainsMacHash(string hash)
 		{
-			if (macHashes.Contains(k))
+			if (macHashes.Contains(hash))
 			{
 				return true;
 			}
@@ -556,7 +556,7 @@ namespace Licensing
 			return text;
 		}
 
-		internal static string GetFirstPropertyValue(ManagementObjectCollection managementQuery, string s)
+		internal static string GetFirstPropertyValue(ManagementObjectCollection managementQuery, string property)
 		{
 			string text = "";
 			try
@@ -567,7 +567,7 @@ namespace Licensing
 					{
 						try
 						{
-							text = item[s].ToString();
+							text = item[property].ToString();
 							break;
 						}
 						catch
@@ -585,9 +585,9 @@ namespace Licensing
 			return text;
 		}
 
-		internal static ManagementObjectCollection QueryWmiInstances(string cl)
+		internal static ManagementObjectCollection QueryWmiInstances(string className)
 		{
-			ManagementClass managementClass = new ManagementClass(cl);
+			ManagementClass managementClass = new ManagementClass(className);
 			return managementClass.GetInstances();
 		}
 

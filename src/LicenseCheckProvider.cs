@@ -298,14 +298,14 @@ internal partial class LicenseCheckProvider : LicenseProvider
 			return new ProviderLicense(this, "");
 		}
 		isValidating = true;
-		bool flag = true;
+		bool runInBackground = true;
 		// In design mode the check never goes to the background, so the designer gets its result
 		// before this returns.
 		if (context != null && context.UsageMode == LicenseUsageMode.Designtime)
 		{
-			flag = false;
+			runInBackground = false;
 		}
-		if (GetCheckValue() != LicenseCheckValue && flag)
+		if (GetCheckValue() != LicenseCheckValue && runInBackground)
 		{
 			BackgroundWorker backgroundWorker = new BackgroundWorker();
 			backgroundWorker.DoWork += OnDoWork;
@@ -355,25 +355,25 @@ internal partial class LicenseCheckProvider : LicenseProvider
 		}
 	}
 
-	internal static string BuildErrorMessage(string X)
+	internal static string BuildErrorMessage(string suffix)
 	{
 		// The folder comes from the current license context. At design time that can be the
 		// designer's resolved assembly path instead of the running module's folder.
 		string text = GetAssemblyDirectory(LicenseManager.CurrentContext);
-		return string.Format(ResourceLoader.DecodeString(4912), text, typeof(LicenseCheckProvider).Assembly.GetName().Name + ResourceLoader.DecodeString(1776) + X);
+		return string.Format(ResourceLoader.DecodeString(4912), text, typeof(LicenseCheckProvider).Assembly.GetName().Name + ResourceLoader.DecodeString(1776) + suffix);
 	}
 
-	internal static string BuildWarningMessage(string X)
+	internal static string BuildWarningMessage(string suffix)
 	{
 		string text = GetAssemblyDirectory(LicenseManager.CurrentContext);
-		return string.Format(ResourceLoader.DecodeString(4916), text, typeof(LicenseCheckProvider).Assembly.GetName().Name + ResourceLoader.DecodeString(1776) + X);
+		return string.Format(ResourceLoader.DecodeString(4916), text, typeof(LicenseCheckProvider).Assembly.GetName().Name + ResourceLoader.DecodeString(1776) + suffix);
 	}
 
-	internal static string BuildTempPath(string X)
+	internal static string BuildTempPath(string suffix)
 	{
 		// Same format as BuildErrorMessage, but rooted in the user's temp folder, so it still
 		// works when the add-in folder can't be written.
-		return string.Format(ResourceLoader.DecodeString(4912), Path.GetTempPath(), typeof(LicenseCheckProvider).Assembly.GetName().Name + ResourceLoader.DecodeString(1776) + X);
+		return string.Format(ResourceLoader.DecodeString(4912), Path.GetTempPath(), typeof(LicenseCheckProvider).Assembly.GetName().Name + ResourceLoader.DecodeString(1776) + suffix);
 	}
 
 	internal static string ComputeHash(string input)
