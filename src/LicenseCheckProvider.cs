@@ -313,8 +313,8 @@ internal partial class LicenseCheckProvider : LicenseProvider
 			backgroundWorker.RunWorkerAsync(new object[4] { context, type, instance, allowExceptions });
 			return new ProviderLicense(this, "");
 		}
-		// Synchronous path. isValidating is cleared even when CheckLicense throws, so a refused check does
-		// not turn later calls into the early return above.
+		// Synchronous path. isValidating is cleared even when CheckLicense throws, so a refused
+		// check does not turn later calls into the early return above.
 		License result;
 		try
 		{
@@ -330,8 +330,8 @@ internal partial class LicenseCheckProvider : LicenseProvider
 
 	internal static void InitializeLicense()
 	{
-		// The flag is set before the lock is taken and before CheckLicense runs. Any later call returns
-		// here, even if the first check threw.
+		// The flag is set before the lock is taken and before CheckLicense runs. Any later call
+		// returns here, even if the first check threw.
 		if (isInitialized)
 		{
 			return;
@@ -470,8 +470,8 @@ internal partial class LicenseCheckProvider : LicenseProvider
 	internal int ClampRandom(int minValue, int maxValue)
 	{
 		int result = NextRandomInRange(minValue, maxValue);
-		// Any result from NextRandomInRange outside [minValue, maxValue] is replaced by maxValue, so callers
-		// always get a value inside the inclusive range.
+		// Any result from NextRandomInRange outside [minValue, maxValue] is replaced by maxValue,
+		// so callers always get a value inside the inclusive range.
 		if (result < minValue || result > maxValue)
 		{
 			return maxValue;

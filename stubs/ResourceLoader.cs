@@ -1,6 +1,7 @@
 // Stand-in for the component's resource helper, which carries its hidden strings and its crypto
 // factories. DecodeString decodes nothing: it hands back the number's own digits, so every caller
-// keeps running. HashBytes hashes with the framework's MD5, CreateCipher returns the framework's AES.
+// keeps running. HashBytes hashes with the framework's MD5, CreateCipher returns the framework's
+// AES.
 using System.Security.Cryptography;
 
 namespace App.Security;

@@ -100,7 +100,7 @@ public class LicenseCheckProviderTests
 			Assert.True(LicenseCheckProvider.ContainsMacHash(hash[3].ToString(ResourceLoader.DecodeString(1980)) + hash[11].ToString(ResourceLoader.DecodeString(1980))));
 		}
 		Assert.False(LicenseCheckProvider.ContainsMacHash("made-up"));
-		// WMI lists no adapter here, so the address is GetAdapterAddress's: the first Ethernet adapter's.
+		// WMI lists no adapter here, so both give the first Ethernet adapter's address.
 		string first = EthernetAddresses(false).FirstOrDefault() ?? "";
 		Assert.Equal(first, CallPrivate("GetAdapterAddress"));
 		Assert.Equal(first, CallPrivate("GetMacAddress"));
