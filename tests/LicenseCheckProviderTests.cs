@@ -90,7 +90,7 @@ public class LicenseCheckProviderTests
 	}
 
 	[Fact]
-	public void CheckKnowsTheEthernetAdaptersAndFallsBackToTheDiskSerial()
+	public void CheckKnowsTheEthernetAdaptersAndFallsBackToTheAdapterAddress()
 	{
 		LicenseManager.IsValid(Licensed);
 		foreach (string address in EthernetAddresses(true))
